@@ -4,7 +4,6 @@ using ARC.Security.Lib;
 using ARC.Security.Lib.Extensions;
 using ARC.Solr.Lib.Interfaces;
 using ARC.Solr.Api.Services;
-using ARC.Security.Lib.Utilities;
 
 internal class Program
 {
@@ -58,7 +57,7 @@ internal class Program
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                 retainedFileCountLimit: 31)
             .CreateLogger();
-        builder.Host.UseSerilog(null, preserveStaticLogger: false, writeToProviders: null);
+        builder.Host.UseSerilog(logger: null, dispose: false, providers: null);
 
         var app = builder.Build();
 

@@ -2,7 +2,6 @@ using System.Net.Http.Headers;
 using System.Xml.Linq;
 using ARC.Foundation.Lib.DTO.Entity;
 using ARC.Foundation.Lib.DTO.Forms;
-using ARC.Foundation.Lib.DTO.Lists;
 using ARC.Foundation.Lib.Exceptions;
 using ARC.Solr.Lib.DTO;
 using ARC.Solr.Lib.Helpers;
