@@ -104,6 +104,7 @@ public static class SolrStandIn
 			parameters[parameter.Key] = parameter.Value;
 		}
 		string Param(string name, string fallback = null) => parameters.GetValueOrDefault(name) ?? fallback;
+		string[] FieldNames(string name) => Param(name, "*").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
 		try
 		{
@@ -112,8 +113,8 @@ public static class SolrStandIn
 			var sort = Param("sort") == null ? Sort.RELEVANCE : new Sort(Param("sort").Split(',').Select(SortBy).ToArray());
 			var start = int.Parse(Param("start", "0"));
 			var rows = int.Parse(Param("rows", "10"));
-			var fieldList = Param("fl", "*").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-			var highlightFields = Param("hl.fl", "*").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			var fieldList = FieldNames("fl");
+			var highlightFields = FieldNames("hl.fl");
 			var snippets = int.Parse(Param("hl.snippets", "1"));
 
 			using var reader = DirectoryReader.Open(Core(core).Directory);

@@ -29,8 +29,10 @@ namespace ARC.Security.Lib.Extensions
 		{
 			services.AddCors(options =>
 			{
-				options.AddPolicy("General", policy => policy.WithOrigins(generalHosts.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)).AllowAnyHeader().AllowAnyMethod());
-				options.AddPolicy("Restricted", policy => policy.WithOrigins(restrictedHosts.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)).AllowAnyHeader().AllowAnyMethod());
+				foreach (var (name, hosts) in new[] { ("General", generalHosts), ("Restricted", restrictedHosts) })
+				{
+					options.AddPolicy(name, policy => policy.WithOrigins(hosts.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)).AllowAnyHeader().AllowAnyMethod());
+				}
 			});
 		}
 
