@@ -116,6 +116,7 @@ public static class SolrStandIn
 			var fieldList = FieldNames("fl");
 			var highlightFields = FieldNames("hl.fl");
 			var snippets = int.Parse(Param("hl.snippets", "1"));
+			var highlight = Param("hl") is "on" or "true";
 
 			using var reader = DirectoryReader.Open(Core(core).Directory);
 			var searcher = new IndexSearcher(reader);
@@ -130,12 +131,15 @@ public static class SolrStandIn
 				result.Add(new XElement("doc", fields.Where(f => fieldList.Contains("*") || fieldList.Contains(f.Key)).Select(f => IsMultiValued(f.Key)
 					? new XElement("arr", Name(f.Key), f.Select(v => new XElement("str", v.GetStringValue())))
 					: new XElement("str", Name(f.Key), f.First().GetStringValue()))));
-				highlighting.Add(new XElement("lst", Name(fields.First(f => f.Key == "id").First().GetStringValue()), fields
-					.Where(f => !IsExact(f.Key) && (highlightFields.Contains("*") || highlightFields.Contains(f.Key)))
-					.Select(f => new XElement("arr", Name(f.Key), f.SelectMany(v => highlighter.GetBestFragments(_analyzer, f.Key, v.GetStringValue(), snippets)).Take(snippets).Select(s => new XElement("str", s))))
-					.Where(f => f.HasElements)));
+				if (highlight)
+				{
+					highlighting.Add(new XElement("lst", Name(fields.First(f => f.Key == "id").First().GetStringValue()), fields
+						.Where(f => !IsExact(f.Key) && (highlightFields.Contains("*") || highlightFields.Contains(f.Key)))
+						.Select(f => new XElement("arr", Name(f.Key), f.SelectMany(v => highlighter.GetBestFragments(_analyzer, f.Key, v.GetStringValue(), snippets)).Take(snippets).Select(s => new XElement("str", s))))
+						.Where(f => f.HasElements)));
+				}
 			}
-			return Response(200, result, Param("hl") is "on" or "true" ? highlighting : null);
+			return Response(200, result, highlight ? highlighting : null);
 		}
 		catch (Exception e)
 		{
