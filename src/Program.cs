@@ -51,9 +51,10 @@ internal class Program
 
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Is(level)
-            .WriteTo.File(Path.Combine(@"Log/", DateTime.Today.ToString("yyyy-MM-dd") + ".log"),
+            .WriteTo.File(Path.Combine(@"Log/", ".log"),
+                rollingInterval: RollingInterval.Day,
                 fileSizeLimitBytes: 1073741824,
-                rollOnFileSizeLimit: false,
+                rollOnFileSizeLimit: true,
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                 retainedFileCountLimit: 31)
             .CreateLogger();
@@ -71,10 +72,10 @@ internal class Program
 
         app.UseHttpsRedirection();
 
+        app.UseCors();
+
         app.UseAuthentication();
         app.UseAuthorization();
-
-        app.UseCors();
 
         app.MapControllers();
 

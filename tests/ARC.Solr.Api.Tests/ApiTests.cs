@@ -94,13 +94,14 @@ namespace ARC.Solr.Api.Tests
 		}
 
 		[Fact]
-		public async Task DeleteRemovesTheItemAndAnswersNoContentWhenItIsNotIndexed()
+		public async Task DeleteRemovesTheTenantsItemAndAnswersNoContentWhenTheTenantHasNoSuchItem()
 		{
 			var tenantId = Guid.NewGuid();
 			var id = Guid.NewGuid();
 			var client = _api.Client(tenantId, "Editor");
 			await Index(client, tenantId, id, "To be deleted");
 
+			Assert.Equal(HttpStatusCode.NoContent, (await _api.Client(Guid.NewGuid(), "Editor").DeleteAsync($"api/SolrIndexing/id?id={id}")).StatusCode);
 			Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"api/SolrIndexing/id?id={id}")).StatusCode);
 			Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/SolrIndexing/id?id={id}")).StatusCode);
 		}

@@ -75,7 +75,7 @@ namespace ARC.Solr.Api.Controllers
 			try
 			{
 				_logger.LogInformation("Will delete item ...");
-				await _solr.DeleteIndex(id);
+				await _solr.DeleteIndex(Guid.Parse(User.FindFirst("tenant_id").Value), id);
 				return Ok(); 
 			}
 			catch (ArcException a)

@@ -193,7 +193,6 @@ namespace ARC.Solr.Api.Services
 		public async Task UploadIndexingSolrDocs(Guid tenantId, List<SolrDoc> docs, string basicAuthenticationCredentials)
 		{
 			string payloadString = GetPayloadString(docs);
-			payloadString = payloadString.Replace("\"", "\\\"");
 
 			HttpResponseMessage? response;
 
@@ -201,7 +200,7 @@ namespace ARC.Solr.Api.Services
 			{
 				var header = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(basicAuthenticationCredentials)));
 
-				var content = new StringContent("\"" + payloadString + "\"", System.Text.Encoding.UTF8, "application/json");
+				var content = new StringContent(System.Text.Json.JsonSerializer.Serialize(payloadString), System.Text.Encoding.UTF8, "application/json");
 				using var request = new HttpRequestMessage(HttpMethod.Post, _solrDocUploadApi) { Content = content };
 				request.Headers.Authorization = header;
 				response = await _httpClient.SendAsync(request);
@@ -209,11 +208,14 @@ namespace ARC.Solr.Api.Services
 			else
 			{
 				var uri = new Uri(_solrDocUploadApi);
-				using var content = new StringContent(payloadString, System.Text.Encoding.UTF8, "text/plain");
+				using var content = new StringContent(payloadString.Replace("\"", "\\\""), System.Text.Encoding.UTF8, "text/plain");
 				response = await _httpClient.PostAsync(uri, content);
 			}
 
-			response.EnsureSuccessStatusCode();
+			using (response)
+			{
+				response.EnsureSuccessStatusCode();
+			}
 		}
 
 		// These searches are combined and AND-ed
@@ -283,10 +285,10 @@ namespace ARC.Solr.Api.Services
 			await Index(tenantId, docs);
 		}
 
-		public async Task DeleteIndex(Guid itemId)
+		public async Task DeleteIndex(Guid tenantId, Guid itemId)
 		{
-			// First find out if the item is in the index
-			var searchResult = await ExecuteSearch($"id:{itemId}", 0, 1);
+			// First find out if the item is in the tenant's index
+			var searchResult = await ExecuteSearch($"id:{itemId} AND tenant_id_s:{tenantId}", 0, 1);
 			if (searchResult.ResultEntries.Count == 0)
             {
 				throw new ArcException($"Delete failed. Solr item {itemId} not found")
@@ -296,7 +298,7 @@ namespace ARC.Solr.Api.Services
 			}
 
 			var uri = new Uri(_solrCoreUrl + "/update?commit=true");
-			var payloadXmlString = $"<delete><query>id:{itemId}</query></delete>";
+			var payloadXmlString = $"<delete><query>id:{itemId} AND tenant_id_s:{tenantId}</query></delete>";
 
 			using (var content = new StringContent(payloadXmlString, System.Text.Encoding.UTF8, "text/xml"))
 			using (var res = await _httpClient.PostAsync(uri, content))

@@ -6,7 +6,7 @@ namespace ARC.Solr.Lib.Interfaces
 	{
 		Task Index(Guid tenantId, List<SolrDocJson> jsonDocs);
 
-		Task DeleteIndex(Guid itemId);
+		Task DeleteIndex(Guid tenantId, Guid itemId);
 
 		Task<SearchResult> ExecuteSearch(string query, int start, int max, string filterQuery = null, string sortBy = null, string fieldList = null, int maxHiglightSnippets = 1, bool useSolrJson = false);
 	}
