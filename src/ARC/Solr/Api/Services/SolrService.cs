@@ -288,7 +288,8 @@ namespace ARC.Solr.Api.Services
 		public async Task DeleteIndex(Guid tenantId, Guid itemId)
 		{
 			// First find out if the item is in the tenant's index
-			var searchResult = await ExecuteSearch($"id:{itemId} AND tenant_id_s:{tenantId}", 0, 1);
+			var itemQuery = $"id:{itemId} AND tenant_id_s:{tenantId}";
+			var searchResult = await ExecuteSearch(itemQuery, 0, 1);
 			if (searchResult.ResultEntries.Count == 0)
             {
 				throw new ArcException($"Delete failed. Solr item {itemId} not found")
@@ -298,7 +299,7 @@ namespace ARC.Solr.Api.Services
 			}
 
 			var uri = new Uri(_solrCoreUrl + "/update?commit=true");
-			var payloadXmlString = $"<delete><query>id:{itemId} AND tenant_id_s:{tenantId}</query></delete>";
+			var payloadXmlString = $"<delete><query>{itemQuery}</query></delete>";
 
 			using (var content = new StringContent(payloadXmlString, System.Text.Encoding.UTF8, "text/xml"))
 			using (var res = await _httpClient.PostAsync(uri, content))
