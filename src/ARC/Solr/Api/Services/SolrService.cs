@@ -87,9 +87,9 @@ namespace ARC.Solr.Api.Services
 			using (var res = await _httpClient.PostAsync(uri, new FormUrlEncodedContent(qsParams)))
 			{
 				res.EnsureSuccessStatusCode();
-				string html = await res.Content.ReadAsStringAsync();
+				string responseText = await res.Content.ReadAsStringAsync();
 
-				return html;
+				return responseText;
 			}
 		}
 
@@ -177,9 +177,9 @@ namespace ARC.Solr.Api.Services
 			using (var res = _httpClient.GetAsync(new Uri(solrStatsUrl)))
 			{
 				res.Wait(60000);
-				var resHtml = res.Result.Content.ReadAsStringAsync();
-				resHtml.Wait(60000);
-				fields = resHtml.Result.Split(",", StringSplitOptions.None).Where(f => acceptedFieldPrefixes.Contains(f.Split("_", StringSplitOptions.None)[0])).ToArray();
+				var resText = res.Result.Content.ReadAsStringAsync();
+				resText.Wait(60000);
+				fields = resText.Result.Split(",", StringSplitOptions.None).Where(f => acceptedFieldPrefixes.Contains(f.Split("_", StringSplitOptions.None)[0])).ToArray();
 			}
 
 			return fields;
@@ -224,9 +224,9 @@ namespace ARC.Solr.Api.Services
 			List<string> constraintSegments = new List<string>();
 			foreach (var constraint in constraints)
 			{
-				var fieldPrefix = "ts";
+				var fieldSuffix = "ts";
 
-				var fieldName = string.Format("{0}_{1}_{2}_{3}", SearchFieldConstraint.ScopeStr(constraint.Scope), constraint.ContainerId, constraint.FieldId, fieldPrefix);
+				var fieldName = string.Format("{0}_{1}_{2}_{3}", SearchFieldConstraint.ScopeStr(constraint.Scope), constraint.ContainerId, constraint.FieldId, fieldSuffix);
                 constraintSegments.Add(string.Format("{0}:\"{1}\"", fieldName, constraint.SearchText?.Replace("\\", "\\\\").Replace("\"", "\\\"")));
 			}
 
@@ -245,7 +245,7 @@ namespace ARC.Solr.Api.Services
 
 		public async Task<SearchResult> ExecuteSearch(string query, int start, int max, string filterQuery = null, string sortBy = null, string fieldList = null, int maxHiglightSnippets = 1, bool useSolrJson = false)
 		{
-			var sitemapUrl = _solrCoreUrl + "/select?hl=on";
+			var searchUrl = _solrCoreUrl + "/select?hl=on";
 
 			var qsParams = new Dictionary<string, string>();
 			qsParams["q"] = query;
@@ -258,20 +258,20 @@ namespace ARC.Solr.Api.Services
 			qsParams["hl.snippets"] = maxHiglightSnippets.ToString();
 			qsParams["wt"] = useSolrJson ? "json" : "xml";
 
-			var uri = new Uri(sitemapUrl);
+			var uri = new Uri(searchUrl);
 
 			using (var res = await _httpClient.PostAsync(uri, new FormUrlEncodedContent(qsParams)))
 			{
 				res.EnsureSuccessStatusCode();
-				string html = await res.Content.ReadAsStringAsync();
+				string responseText = await res.Content.ReadAsStringAsync();
 				var searchResult = new SearchResult();
 				if (useSolrJson)
 				{
-					searchResult.InitFromJson(html);
+					searchResult.InitFromJson(responseText);
 				}
 				else
 				{
-					searchResult.InitFromXml(html);
+					searchResult.InitFromXml(responseText);
 				}
 				searchResult.ItemsPerPage = max;
 
