@@ -28,7 +28,6 @@ namespace ARC.Solr.Api.Controllers
 		public async Task<ActionResult<SearchResult>> Post(Guid tenantId, [FromForm] string query = "*:*", [FromForm] int offset = 0, [FromForm] int max = 100,
 			string filterQuery = null, string sortBy = null, [FromForm] string fieldList = null, int maxHiglightSnippets = 1)
 		{
-			SearchResult res = null;
 			try
 			{
 				// Restrict the search to the given tenant
@@ -36,8 +35,7 @@ namespace ARC.Solr.Api.Controllers
 				var nestedQuery = query.Trim().Replace("\\", "\\\\").Replace("\"", "\\\"");
 				query = $"_query_:\"{nestedQuery}\" AND tenant_id_s:{tenantId}";
 
-				res = await _solr.ExecuteSearch(query, offset, max, filterQuery, sortBy, fieldList, maxHiglightSnippets);
-				return Ok(res);
+				return Ok(await _solr.ExecuteSearch(query, offset, max, filterQuery, sortBy, fieldList, maxHiglightSnippets));
 			}
 			catch (ArcException a)
 			{

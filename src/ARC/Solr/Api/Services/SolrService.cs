@@ -87,9 +87,7 @@ namespace ARC.Solr.Api.Services
 			using (var res = await _httpClient.PostAsync(uri, new FormUrlEncodedContent(qsParams)))
 			{
 				res.EnsureSuccessStatusCode();
-				string responseText = await res.Content.ReadAsStringAsync();
-
-				return responseText;
+				return await res.Content.ReadAsStringAsync();
 			}
 		}
 
@@ -158,9 +156,7 @@ namespace ARC.Solr.Api.Services
 				query = string.Format("({0}) AND doc_type_ss:item", query);
 			}
 
-			var res = await ExecuteSearch(query, start, maxRows, null, null, null, maxHighlightsPerEntry, false);
-
-			return res;
+			return await ExecuteSearch(query, start, maxRows, null, null, null, maxHighlightsPerEntry, false);
 		}
 
 		protected string[] GetFieldNames(string[] acceptedFieldPrefixes = null)
@@ -238,9 +234,7 @@ namespace ARC.Solr.Api.Services
 			constraintSegments.Add("doc_type_ss:item");
 			var query = string.Join(" AND ", constraintSegments);
 
-			var res = await ExecuteSearch(query, start, maxRows,null, null, null, maxHighlightsPerEntry, false);
-
-			return res;
+			return await ExecuteSearch(query, start, maxRows, null, null, null, maxHighlightsPerEntry, false);
 		}
 
 		public async Task<SearchResult> ExecuteSearch(string query, int start, int max, string filterQuery = null, string sortBy = null, string fieldList = null, int maxHiglightSnippets = 1, bool useSolrJson = false)
